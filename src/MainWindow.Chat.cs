@@ -3,13 +3,16 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WeldeVex.Models;
 using WeldeVex.Services;
@@ -18,6 +21,15 @@ namespace WeldeVex;
 
 public partial class MainWindow : Window
 {
+    // Links with or without a scheme: "https://x.com/a", "www.x.com", "x.com".
+    private static readonly Regex UrlRegex =
+        new(@"\b(?:https?://)?(?:[\w-]+\.)+[a-z]{2,}(?:[/?#]\S*)?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly string[] AccentPresets =
+        { "#5865F2", "#EB459E", "#F23F43", "#F0B232", "#23A55A", "#00A8FC", "#9B59B6", "#E67E22" };
+
+    private static readonly Dictionary<string, Bitmap> WallpaperCache = new();
+
     // ---------------- сообщения / история (+ дата-чипы) ----------------
 
     private void AppendMessage(ChatMessage m)
@@ -460,7 +472,7 @@ public partial class MainWindow : Window
         {
             LocalStore.Settings.ChatWallpapers.Remove(_wallpaperChat);
             LocalStore.SaveSettings();
-            ApplyWallpaper(_wallpaperChat);
+            if (_wallpaperChat == _currentChat) ApplyWallpaper(_wallpaperChat);
         }
         WallpaperOverlay.IsVisible = false;
     }
@@ -475,5 +487,84 @@ public partial class MainWindow : Window
         // A missing or empty per-chat entry falls back to the global wallpaper.
         if (string.IsNullOrEmpty(file)) file = LocalStore.Settings.WallpaperFile;
         SetWallpaperLayer(WallpaperLayer, file);
+    }
+
+    // --- общие обои ---
+
+    /// <summary>
+    /// Lets the user pick an image and copies it into the wallpaper folder under a new name, which
+    /// it returns; null when the picker is cancelled.
+    /// </summary>
+    private async Task<string?> PickWallpaperFileAsync()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Выберите изображение", AllowMultiple = false,
+            FileTypeFilter = new[] { FilePickerFileTypes.ImageAll },
+        });
+        if (files.Count == 0) return null;
+        string name = Guid.NewGuid().ToString("N") + Path.GetExtension(files[0].Name);
+        Directory.CreateDirectory(Path.GetDirectoryName(LocalStore.WallpaperPath(name))!);
+        await using var source = await files[0].OpenReadAsync();
+        await using var target = File.Create(LocalStore.WallpaperPath(name));
+        await source.CopyToAsync(target);
+        return name;
+    }
+
+    private void UpdateWallpaperSection()
+    {
+        string file = LocalStore.Settings.WallpaperFile;
+        WallpaperFileText.Text = string.IsNullOrEmpty(file) ? "Общих обоев нет." : "Общие обои: " + file;
+        WallpaperDimSlider.Value = LocalStore.Settings.WallpaperDim;
+    }
+
+    private async void OnChooseWallpaperClick(object? sender, RoutedEventArgs e)
+    {
+        string? file = await PickWallpaperFileAsync();
+        if (!string.IsNullOrEmpty(file)) SetGlobalWallpaper(file);
+    }
+
+    private void OnRemoveGlobalWallpaperClick(object? sender, RoutedEventArgs e) => SetGlobalWallpaper("");
+
+    private void SetGlobalWallpaper(string file)
+    {
+        LocalStore.Settings.WallpaperFile = file;
+        UpdateWallpaperSection();
+        SaveAndShowGlobalWallpaper();
+    }
+
+    private void OnWallpaperDimChanged(object? sender, RangeBaseValueChangedEventArgs e)
+    {
+        LocalStore.Settings.WallpaperDim = e.NewValue;
+        SaveAndShowGlobalWallpaper();
+    }
+
+    private void SaveAndShowGlobalWallpaper()
+    {
+        LocalStore.SaveSettings();
+        // The open chat keeps its own wallpaper if it has one.
+        ApplyWallpaper(_currentChat);
+        BuildAppearancePreview();
+    }
+
+    /// <summary>
+    /// A few sample rows in the current theme and font size, over the global wallpaper.
+    /// </summary>
+    private void BuildAppearancePreview()
+    {
+        SetWallpaperLayer(PreviewWallpaperLayer, LocalStore.Settings.WallpaperFile);
+        PreviewMessagesPanel.Children.Clear();
+        string ts = DateTime.Now.ToString("o"), time = DateTime.Now.ToString("HH:mm");
+        ChatMessage? prev = null;
+        foreach (var m in new[]
+        {
+            new ChatMessage { Author = "Аня", Text = "Привет! Как тебе новые обои?", Ts = ts, Time = time },
+            new ChatMessage { Author = "Аня", Text = "Вот подборка: example.com", Ts = ts, Time = time },
+            new ChatMessage { Author = _username ?? "Вы", Text = "Отлично смотрятся!", Ts = ts, Time = time, IsSelf = true },
+        })
+        {
+            PreviewMessagesPanel.Children.Add(BuildMessageRow(m, !SameGroup(prev, m)));
+            prev = m;
+        }
     }
 }

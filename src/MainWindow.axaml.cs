@@ -26,6 +26,7 @@ namespace WeldeVex;
 public partial class MainWindow : Window
 {
     private const int HistoryCap = 300;
+    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
 
     private LorvoraClient? _client;
     private string? _username;
@@ -43,7 +44,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, List<ChatMessage>> _history = new();
     private readonly Dictionary<string, int> _unread = new();
     private readonly Dictionary<string, string> _drafts = new();
-    private (string Title, TabKind Kind, FolderDef? Folder) _activeTab = ("Все", TabKind.All, null);
+    private (string Name, TabKind Kind, FolderDef? Folder) _activeTab = ("Все", TabKind.All, null);
 
     public MainWindow()
     {
@@ -79,9 +80,9 @@ public partial class MainWindow : Window
 
     private async void OnLoginClick(object? sender, RoutedEventArgs e)
     {
-        // A non-null client means a session is already open, so repeated clicks or Enter presses
-        // do nothing.
-        if (_client != null) return;
+        // A non-null client means a session is already open, and a disabled button means a sign-in
+        // is under way, so repeated clicks or Enter presses do nothing.
+        if (_client != null || !LoginButton.IsEnabled) return;
         string user = LoginUserBox.Text?.Trim() ?? "";
         string pass = LoginPassBox.Text ?? "";
         if (user.Length == 0 || pass.Length == 0)
@@ -94,9 +95,8 @@ public partial class MainWindow : Window
         LoginError.Text = "Подключаемся к серверу…";
         try
         {
-            // The client is assigned before any other state, so a later click during this await
-            // still sees null; on failure the catch resets it.
-            _client = await LorvoraClient.ConnectAsync("203.0.113.10", 3290, user, pass);
+            // The client is assigned before any other state; on failure the catch resets it.
+            _client = await LorvoraClient.ConnectAsync(LocalStore.Settings.ServerHost, LocalStore.Settings.ServerPort, user, pass);
             _username = user;
             // Credentials are kept for the reconnect button; Logout clears them.
             _lastUser = user;
@@ -233,7 +233,8 @@ public partial class MainWindow : Window
         ServerDownStatus.Text = "Подключаемся…";
         try
         {
-            _client = await LorvoraClient.ConnectAsync("203.0.113.10", 3290, _lastUser, _lastPass);
+            _client = await LorvoraClient.ConnectAsync(LocalStore.Settings.ServerHost, LocalStore.Settings.ServerPort,
+                _lastUser, _lastPass);
             _username = _lastUser;
             ServerDownOverlay.IsVisible = false;
             StartPolling();
@@ -348,5 +349,18 @@ public partial class MainWindow : Window
         ApplyChatFilter();
         if (selected != null)
             ChatList.SelectedItem = ChatList.Items.OfType<ChatEntry>().FirstOrDefault(c => c.Name == selected);
+    }
+
+    /// <summary>
+    /// One entry per name: a chat stays a contact once any list says so, and its unread count
+    /// comes from _unread.
+    /// </summary>
+    private void AddOrUpdateChat(string name, bool isContact)
+    {
+        var entry = _allChats.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+        if (entry != null)
+            entry.IsContact |= isContact;
+        else
+            _allChats.Add(new ChatEntry { Name = name, IsContact = isContact, Unread = _unread.GetValueOrDefault(name) });
     }
 }

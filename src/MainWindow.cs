@@ -17,6 +17,11 @@ namespace WeldeVex;
 
 public partial class MainWindow
 {
+    /// <summary>Shows a chat row's unread badge only while its count is above zero.</summary>
+    public static readonly IValueConverter UnreadVisible = new FuncValueConverter<int, bool>(n => n > 0);
+
+    private static readonly IBrush BrushGreen = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.Parse("#23A55A"));
+
     private void RebuildTabs()
     {
         FolderTabsPanel.Children.Clear();
@@ -396,8 +401,9 @@ public partial class MainWindow
 
     private void StoreIncoming(string chat, ChatMessage msg)
     {
+        // A chat not opened yet starts from its history on disk, so opening it later shows both.
         if (!_history.TryGetValue(chat, out var list))
-            _history[chat] = list = new List<ChatMessage>();
+            _history[chat] = list = LocalStore.LoadHistory(_username, chat, 400);
         list.Add(msg);
         while (list.Count > HistoryCap) list.RemoveAt(0);
         LocalStore.AppendHistory(_username!, chat, msg);

@@ -1,0 +1,10 @@
+namespace WeldeVex.Models;
+
+public enum TabKind
+{
+    Unread,
+    All,
+    Contacts,
+    Others,
+    Custom,
+}
