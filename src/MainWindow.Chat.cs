@@ -535,6 +535,8 @@ public partial class MainWindow : Window
 
     private void OnWallpaperDimChanged(object? sender, RangeBaseValueChangedEventArgs e)
     {
+        // UpdateWallpaperSection moves the slider to the saved value; that is not a change.
+        if (e.NewValue == LocalStore.Settings.WallpaperDim) return;
         LocalStore.Settings.WallpaperDim = e.NewValue;
         SaveAndShowGlobalWallpaper();
     }

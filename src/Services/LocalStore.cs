@@ -53,8 +53,9 @@ public static class LocalStore
     /// </summary>
     public static List<ChatMessage> LoadHistory(string? user, string chat, int max)
     {
-        if (user == null || !File.Exists(HistoryFile(user, chat))) return new List<ChatMessage>();
-        return File.ReadLines(HistoryFile(user, chat)).Where(l => l.Length > 0).TakeLast(max)
+        string? file = user == null ? null : HistoryFile(user, chat);
+        if (file == null || !File.Exists(file)) return new List<ChatMessage>();
+        return File.ReadLines(file).Where(l => l.Length > 0).TakeLast(max)
             .Select(l => JsonSerializer.Deserialize<ChatMessage>(l)!).ToList();
     }
 
