@@ -127,7 +127,12 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // A failure after the connect also stops polling, closes the connection and shows the
+            // sign-in again.
+            _pollTimer?.Stop();
+            try { _client?.Close(); } catch { }
             _client = null;
+            LoginOverlay.IsVisible = true;
             LoginError.Text = FriendlyError(ex);
         }
         finally

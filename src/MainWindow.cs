@@ -335,19 +335,25 @@ public partial class MainWindow
 
     private async Task PollCurrentChatAsync()
     {
-        if (_currentChat == null) return;
-        var msgs = await _client!.PollMessagesAsync(_currentChat);
+        // The chat is read before the await, so a switch meanwhile cannot take over its messages.
+        var chat = _currentChat;
+        if (chat == null) return;
+        var msgs = await _client!.PollMessagesAsync(chat);
+        // After a sign-out meanwhile there is no user to keep them for.
+        if (_username == null) return;
         foreach (var text in msgs)
         {
             var msg = new ChatMessage
             {
-                Author = _currentChat,
+                Author = chat,
                 Text = text,
                 Ts = DateTime.Now.ToString("o"),
                 Time = DateTime.Now.ToString("HH:mm"),
                 IsSelf = false,
             };
-            AppendMessage(msg);
+            // A chat left during the await keeps them as a background chat does.
+            if (chat == _currentChat) AppendMessage(msg);
+            else StoreIncoming(chat, msg);
             // For the open chat, the notification and sound only happen while the window is not
             // focused.
             if (!IsActive)
@@ -356,6 +362,7 @@ public partial class MainWindow
                 PlayIncomingSound();
             }
         }
+        if (chat != _currentChat && msgs.Count > 0) AddUnread(chat, msgs.Count);
     }
 
     private async Task PollOneBackgroundChatAsync()
@@ -389,13 +396,16 @@ public partial class MainWindow
                 Time = DateTime.Now.ToString("HH:mm"),
                 IsSelf = false,
             };
-            StoreIncoming(chat, msg);
+            // A chat opened during the await shows them at once.
+            if (chat == _currentChat) AppendMessage(msg);
+            else StoreIncoming(chat, msg);
             if (!IsActive)
                 SystemNotifier.Show(msg.Author, $"{msg.Text}\n{DateTime.Now:dd.MM.yyyy HH:mm}");
         }
-        // The unread count grows by the whole batch at once, and the sound plays once per batch
-        // even while the window is active. Notifications are still raised per message.
-        AddUnread(chat, texts.Count);
+        // Unless the chat was opened meanwhile, the unread count grows by the whole batch at once.
+        // The sound plays once per batch even while the window is active. Notifications are still
+        // raised per message.
+        if (chat != _currentChat) AddUnread(chat, texts.Count);
         PlayIncomingSound();
     }
 
@@ -455,23 +465,28 @@ public partial class MainWindow
         var text = InputBox.Text?.Trim() ?? "";
         if (text.Length == 0) return;
         _sending = true;
+        // The chat is read before the await, so a switch meanwhile keeps the other chat's draft.
+        var chat = _currentChat;
         try
         {
             // On a false result the text stays in the box and nothing is appended.
-            if (await _client.SendMessageAsync(_currentChat, text))
+            if (await _client.SendMessageAsync(chat, text))
             {
-                InputBox.Clear();
+                if (chat == _currentChat) InputBox.Clear();
                 // Drop the stored draft so returning to this chat does not bring back text already
                 // sent.
-                _drafts.Remove(_currentChat);
-                AppendMessage(new ChatMessage
+                _drafts.Remove(chat);
+                var msg = new ChatMessage
                 {
                     Author = _username!,
                     Text = text,
                     Ts = DateTime.Now.ToString("o"),
                     Time = DateTime.Now.ToString("HH:mm"),
                     IsSelf = true,
-                });
+                };
+                // A chat left during the await gets the message in its own history.
+                if (chat == _currentChat) AppendMessage(msg);
+                else if (_username != null) StoreIncoming(chat, msg);
             }
         }
         catch (Exception ex)

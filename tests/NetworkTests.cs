@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -34,6 +36,19 @@ public class NetworkTests
         pass.Text = "pw";
         pass.PressEnter();
         await Harness.Until(() => error.Text == "не удалось подключиться к серверу.");
+
+        // A server that takes the sign-in and drops the line before the chat list.
+        var dropping = new TcpListener(IPAddress.Loopback, port);
+        dropping.Start();
+        var drop = Task.Run(async () =>
+        {
+            using var tcp = await dropping.AcceptTcpClientAsync();
+            await new Packet { Op = (await Packet.ReadFromAsync(tcp.GetStream())).Op }.WriteToAsync(tcp.GetStream());
+        });
+        pass.PressEnter();
+        await Harness.Until(() => drop.IsCompleted && w.Get<Button>("LoginButton").IsEnabled);
+        dropping.Stop();
+        Assert.True(w.Get<Control>("LoginOverlay").IsVisible);
 
         server = Harness.StartServer(port);
         pass.Text = "wrong";
@@ -97,6 +112,20 @@ public class NetworkTests
         Assert.True(saved.IsSelf);
         Assert.Equal("anna", saved.Author);
 
+        // Switching chats while a send is awaited keeps the other chat's draft; the text goes to bob.
+        w.Select("ghost");
+        input.Text = "черновик";
+        w.Select("bob");
+        input.Text = "ещё";
+        input.PressEnter();
+        w.Select("ghost");
+        await Harness.Until(() => LocalStore.LoadHistory("anna", "bob", 10).Count == 2);
+        Assert.Equal("черновик", input.Text);
+        Assert.Empty(messages.Children);
+        w.Select("bob");
+        Assert.Equal(new[] { "привет, bob", "ещё" }, Texts(messages));
+        Assert.Equal("", input.Text);
+
         // The server knows no "ghost": the text stays and nothing is shown.
         w.Select("ghost");
         input.Text = "эй";
@@ -121,7 +150,8 @@ public class NetworkTests
         w.Select("bob");
         input.Text = "черновик";
 
-        await (await Harness.Connect(port, "bob")).SendMessageAsync("anna", "привет от bob");
+        var bob = await Harness.Connect(port, "bob");
+        await bob.SendMessageAsync("anna", "привет от bob");
         var carol = await Harness.Connect(port, "carol");
         await carol.SendMessageAsync("anna", "раз");
         await carol.SendMessageAsync("anna", "два");
@@ -141,6 +171,15 @@ public class NetworkTests
         Assert.Equal("", input.Text);
         w.Select("bob");
         Assert.Equal("черновик", input.Text);
+
+        // Leaving bob while its poll is awaited files the text under bob, not under carol.
+        w.Select("carol");
+        await bob.SendMessageAsync("anna", "пока");
+        w.Select("bob");
+        w.Select("carol");
+        await Harness.Until(() => w.Title == "dralevik (1)");
+        Assert.DoesNotContain("пока", Texts(messages));
+        Assert.Equal("bob", LocalStore.LoadHistory("anna", "bob", 10).Last().Author);
         server.Stop();
     }
 
