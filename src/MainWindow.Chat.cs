@@ -42,14 +42,16 @@ public partial class MainWindow : Window
             _history[_currentChat] = list = new List<ChatMessage>();
         list.Add(m);
         // The history keeps at most HistoryCap messages, so the oldest ones are removed first and
-        // a UI child is removed along with each.
+        // the panel is rebuilt, so its rows and date chips match the list again.
+        bool trimmed = false;
         while (list.Count > HistoryCap)
         {
             list.RemoveAt(0);
-            if (MessagesPanel.Children.Count > 0) MessagesPanel.Children.RemoveAt(0);
+            trimmed = true;
         }
         // This assumes a user is logged in, because _username is dereferenced with `!`.
         LocalStore.AppendHistory(_username!, _currentChat, m);
+        if (trimmed) { RebuildMessages(); return; }
 
         // After trimming, list[^2] is still the message just before m, or null if m is the only
         // one.
@@ -210,7 +212,8 @@ public partial class MainWindow : Window
 
     private async void OnAddContactConfirm(object? sender, RoutedEventArgs e)
     {
-        if (_client == null) return;
+        // A disabled OK means a request is under way, so Enter does not send it again.
+        if (_client == null || !AddContactOk.IsEnabled) return;
         string target = AddContactBox.Text?.Trim() ?? "";
         if (target.Length == 0) { AddContactError.Text = "Введите имя пользователя."; return; }
         // OK is disabled while the request runs so it cannot be sent twice. The finally block
