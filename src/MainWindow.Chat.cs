@@ -171,9 +171,8 @@ public partial class MainWindow : Window
             var link = new TextBlock { Text = url, Cursor = new Cursor(StandardCursorType.Hand),
                 TextDecorations = TextDecorations.Underline };
             link.Classes.Add("msgLink");
-            string target = url;
             // Handled stops the press from also reaching the parent controls.
-            link.PointerPressed += (_, e) => { e.Handled = true; OpenUrl(target); };
+            link.PointerPressed += (_, e) => { e.Handled = true; OpenUrl(url); };
             tb.Inlines!.Add(new Avalonia.Controls.Documents.InlineUIContainer { Child = link });
             // pos advances by the trimmed length, so any punctuation that was cut off is shown as
             // plain text in the next run.
@@ -332,8 +331,7 @@ public partial class MainWindow : Window
             sw.BorderThickness = new Thickness(selected ? 3 : 0);
             sw.BorderBrush = Brushes.White;
             ToolTip.SetTip(sw, hex);
-            string captured = hex;
-            sw.Click += (_, _) => { ThemeManager.SetAccent(this, captured); BuildAccentPanel();
+            sw.Click += (_, _) => { ThemeManager.SetAccent(this, hex); BuildAccentPanel();
                 // The avatar holds a brush fetched once, so it is fetched again after the accent
                 // changes.
                 UserBarAvatar.Background = ResBrush("Brush.Blurple"); };

@@ -43,8 +43,7 @@ public partial class MainWindow
             // changing count. Custom tabs share one kind, so they must also match by name.
             if (_activeTab.Kind == tab.Kind && (tab.Kind != TabKind.Custom || _activeTab.Name == tab.Name))
                 btn.Classes.Add("active");
-            var t = tab;
-            btn.Click += (_, _) => ActivateTab(t);
+            btn.Click += (_, _) => ActivateTab(tab);
             if (tab.Kind == TabKind.Custom)
             {
                 ToolTip.SetTip(btn, "ПКМ — удалить папку");
@@ -53,7 +52,7 @@ public partial class MainWindow
                     if (e.GetCurrentPoint(btn).Properties.IsRightButtonPressed)
                     {
                         e.Handled = true;
-                        DeleteTab(t.Folder!);
+                        DeleteTab(tab.Folder!);
                     }
                 };
             }
@@ -115,13 +114,12 @@ public partial class MainWindow
         var query = SearchBox.Text?.Trim() ?? "";
         if (query.Length > 0)
             filtered = filtered.Where(c => c.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
-        var list = filtered.ToList();
         // When the All tab shows with no search, the list binds to _allChats itself and follows
         // its changes. Any other view is a copy, so it stays stale until ApplyChatFilter runs
         // again.
         ChatList.ItemsSource = _activeTab.Kind == TabKind.All && query.Length == 0
             ? _allChats
-            : new ObservableCollection<ChatEntry>(list);
+            : new ObservableCollection<ChatEntry>(filtered);
     }
 
     // -- Context menu --------------------------------------------------------
@@ -159,13 +157,12 @@ public partial class MainWindow
         {
             foreach (var folder in LocalStore.Settings.Folders.ToList())
             {
-                var f = folder;
                 var check = new TextBlock
                 {
-                    Text = f.Chats.Contains(entry.Name) ? "✓" : "",
+                    Text = folder.Chats.Contains(entry.Name) ? "✓" : "",
                     Foreground = BrushGreen, FontSize = 12, Width = 14,
                 };
-                var label = new TextBlock { Text = f.Name, FontSize = 13 };
+                var label = new TextBlock { Text = folder.Name, FontSize = 13 };
                 label.Classes.Add("uiPrimary");
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
                 row.Children.Add(check);
@@ -179,7 +176,7 @@ public partial class MainWindow
                 border.Classes.Add("menuRow");
                 border.PointerPressed += (_, _) =>
                 {
-                    ToggleFolderChat(f, entry.Name);
+                    ToggleFolderChat(folder, entry.Name);
                     _folderPopup.IsOpen = false;
                 };
                 panel.Children.Add(border);
