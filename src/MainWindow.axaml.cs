@@ -269,7 +269,6 @@ public partial class MainWindow : Window
     {
         SocketException => "не удалось подключиться к серверу.",
         IOException io when io.Message?.Length > 120 => "сервер разорвал соединение или не отвечает.",
-        InvalidDataException => ex.Message,
         _ => ex.Message,
     };
 
