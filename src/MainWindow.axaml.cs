@@ -317,22 +317,22 @@ public partial class MainWindow : Window
         var seen = new List<string>();
         _allChats.Clear();
 
-        if (lists.TryGetValue("cn", out var groups))
+        if (lists.TryGetValue("cn", out var contacts))
         {
-            foreach (string g in groups)
+            foreach (string contact in contacts)
             {
-                AddOrUpdateChat(g, true);
+                AddOrUpdateChat(contact, true);
                 // A name already seen in any letter case is not added again, so seen holds each
                 // chat once even when the server lists it under both kinds.
-                if (!seen.Contains(g, StringComparer.OrdinalIgnoreCase)) seen.Add(g);
+                if (!seen.Contains(contact, StringComparer.OrdinalIgnoreCase)) seen.Add(contact);
             }
         }
-        if (lists.TryGetValue("ot", out var personal))
+        if (lists.TryGetValue("ot", out var others))
         {
-            foreach (string p in personal)
+            foreach (string other in others)
             {
-                AddOrUpdateChat(p, false);
-                if (!seen.Contains(p, StringComparer.OrdinalIgnoreCase)) seen.Add(p);
+                AddOrUpdateChat(other, false);
+                if (!seen.Contains(other, StringComparer.OrdinalIgnoreCase)) seen.Add(other);
             }
         }
         // Chats remembered locally are listed even when the server no longer reports them, so a
